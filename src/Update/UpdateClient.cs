@@ -1,0 +1,22 @@
+/*
+ * Declares the target platform kinds and the update offer levels: none, optional or required.
+ */
+using System.Net.Http;
+using System.Net.Http.Headers;
+using Newtonsoft.Json;
+
+namespace PEClassic.Update;
+
+public enum UpdatePlatformKind
+{
+    Windows,
+    Linux,
+    Mac,
+}
+
+public enum UpdateOffer
+{
+    None,
+    Optional,
+    Required,
+}
