@@ -569,10 +569,10 @@ internal sealed class LauncherFlow
             await WaitForGameToQuit();
             try
             {
-                // `launcher: true` and this process id are recorded in the journal. The new
+                // `byLauncher: true` and this process id are recorded in the journal. The new
                 // launcher reads both in FinishSwap and calls LetSwapperGo on this process.
                 journal = await Task.Run(() => UpdateInstall.Swap(_install, staged, installed, manifest.Version,
-                    UpdatePlatforms.ExecutableUnit(_platform), Environment.ProcessId, launcher: true));
+                    UpdatePlatforms.ExecutableUnit(_platform), Environment.ProcessId, byLauncher: true));
             }
             catch (UpdateFileException busy) when (busy.InUse)
             {
