@@ -93,8 +93,10 @@ internal sealed class LauncherFlow
     public LauncherFlow(IClassicDesktopStyleApplicationLifetime desktop, string[] arguments)
     {
         _desktop = desktop;
-        // Fixed here, so every platform-dependent path and program name below follows this value.
-        _platform = UpdatePlatformKind.Windows;
+        // Taken from the running system, so every platform-dependent path and program name below
+        // follows this value.
+        _platform = OperatingSystem.IsWindows() ? UpdatePlatformKind.Windows
+            : OperatingSystem.IsMacOS() ? UpdatePlatformKind.Mac : UpdatePlatformKind.Linux;
         _install = LauncherPlace.Install(_platform);
         // Takes `-required` and `-waitfor N` case-insensitively. For example, ["-waitfor", "1234",
         // "-connect", "h"] gives `_waitFor` 1234 and passes on ["-connect", "h"]. A `-waitfor`
