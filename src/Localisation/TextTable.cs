@@ -209,6 +209,12 @@ namespace PEClassic.Localisation
         /// </summary>
         public readonly object[] Args;
 
+        public TextLine(string key, params object[] args)
+        {
+            Key = key;
+            Args = args;
+        }
+
         public bool IsEmpty { get { return string.IsNullOrEmpty(Key); } }
 
         /// <summary>
