@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 
 namespace PEClassic.Launcher
 {
@@ -43,11 +44,12 @@ namespace PEClassic.Launcher
             base.OnFrameworkInitializationCompleted();
 
             // The flow starts only under the classic desktop lifetime; under any other lifetime
-            // nothing is begun.
+            // nothing is begun. It begins once the lifetime's main loop runs, so that a flow that
+            // quits at once does not shut the dispatcher down before that loop starts.
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 _flow = new LauncherFlow(desktop, _arguments);
-                _flow.Begin();
+                Dispatcher.UIThread.Post(_flow.Begin);
             }
         }
     }
