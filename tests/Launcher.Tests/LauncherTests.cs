@@ -241,6 +241,7 @@ public class LauncherTests
         Swapped(run, "launched", process: 0, byLauncher: true);
         run.Start("-update", "off");
         run.Press(0);
+        Thread.Sleep(500);
         run.Close();
         Thread.Sleep(1000);
         Assert.NotEmpty(run.Window());
