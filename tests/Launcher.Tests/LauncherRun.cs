@@ -25,6 +25,8 @@ internal sealed class LauncherRun : IDisposable
 
     static LauncherRun()
     {
+        if (Display == IntPtr.Zero)
+            return;
         XInternAtom(Display, "WM_PROTOCOLS", false);
         XInternAtom(Display, "WM_DELETE_WINDOW", false);
         XFlush(Display);
@@ -156,6 +158,8 @@ internal sealed class LauncherRun : IDisposable
         {
             if (!one.HasExited)
                 one.Kill();
+            // Gone, so that its window is gone before the next run looks for one.
+            one.WaitForExit();
             one.Dispose();
         }
         Directory.Delete(Install, true);

@@ -91,8 +91,8 @@ public class LauncherTests
         // The command line wins over the settings file.
         run.Settings("update=off\nupdateurl=" + site.Url + "\n");
         run.Start("-update", "on");
-        run.WaitForLog("is not signed by the release key, so it is ignored.");
-        Assert.Contains("Installed 1.0.0 (protocol 1), published nothing: None", run.Log);
+        run.WaitForLog("Installed 1.0.0 (protocol 1), published nothing: None");
+        Assert.Contains("is not signed by the release key, so it is ignored.", run.Log);
         run.Press(0);
         Assert.Equal(0, run.Exit());
         Assert.Equal("-update on\n", run.Arguments);
