@@ -15,29 +15,25 @@ public class UpdateUnpackTests : IDisposable
     [Fact]
     public void AZipGivesOnlyWhatLiesUnderItsGameFolder()
     {
-        string into = Unpacked(Zip("PE Classic/", "PE Classic/Game/x.txt", "readme.txt", "Other/y.txt"), UpdatePlatformKind.Windows, out string? error);
-        Assert.Null(error);
-        Assert.Equal(["Game/x.txt"], UpdateInstall.FilesUnder(into));
+        Assert.Null(Unpack(Zip("PE Classic/", "PE Classic/Game/x.txt", "readme.txt", "Other/y.txt"), UpdatePlatformKind.Windows));
+        Assert.Equal(["Game/x.txt"], UpdateInstall.FilesUnder(Staged));
     }
 
     [Fact]
     public void AZipNamingAFileOutsideTheGameIsRefused()
     {
-        Unpacked(Zip("PE Classic/../evil.txt"), UpdatePlatformKind.Windows, out string? error);
-        Assert.Contains("outside the game", error);
+        Assert.Contains("outside the game", Unpack(Zip("PE Classic/../evil.txt"), UpdatePlatformKind.Windows));
         Assert.False(File.Exists(Path.Combine(_folder, "evil.txt")));
     }
 
     [Fact]
     public void ATarGzIsUnpackedBelowItsTopFolderAndABrokenOneSaysSo()
     {
-        string into = Unpacked(TarGz("PE Classic/Game/x.txt", "PE Classic/data/y.bin"), UpdatePlatformKind.Linux, out string? error);
-        Assert.Null(error);
-        Assert.Equal(["Game/x.txt", "data/y.bin"], UpdateInstall.FilesUnder(into));
+        Assert.Null(Unpack(TarGz("PE Classic/Game/x.txt", "PE Classic/data/y.bin"), UpdatePlatformKind.Linux));
+        Assert.Equal(["Game/x.txt", "data/y.bin"], UpdateInstall.FilesUnder(Staged));
 
         File.WriteAllText(Path.Combine(_folder, "broken.tar.gz"), "not an archive");
-        Unpacked(Path.Combine(_folder, "broken.tar.gz"), UpdatePlatformKind.Linux, out error);
-        Assert.StartsWith("tar ended with ", error);
+        Assert.StartsWith("tar ended with ", Unpack(Path.Combine(_folder, "broken.tar.gz"), UpdatePlatformKind.Linux));
     }
 
     /// <summary>A release as the site publishes it, checked and swapped in as the launcher does once
@@ -63,11 +59,7 @@ public class UpdateUnpackTests : IDisposable
         UpdateDownload download = release.For(UpdatePlatformKind.Linux);
         Assert.Equal((bytes.Length, Convert.ToHexStringLower(SHA256.HashData(bytes))), (download.Size, download.Sha256));
 
-        UpdateUnpack unpack = new(archive, UpdateInstall.StagedFolder(install), UpdatePlatformKind.Linux);
-        while (!unpack.Done)
-            Thread.Sleep(50);
-        unpack.Stop();
-        Assert.Null(unpack.Error);
+        Assert.Null(Unpack(archive, UpdatePlatformKind.Linux, UpdateInstall.StagedFolder(install)));
         UpdateJournal journal = UpdateInstall.Swap(install, UpdateInstall.StagedFolder(install), "1.0.0", release.Version,
             UpdatePlatforms.ExecutableUnit(UpdatePlatformKind.Linux), Environment.ProcessId, byLauncher: true);
         Assert.Equal("PE Classic.x86_64", journal.Steps[^1].Path);
@@ -75,15 +67,16 @@ public class UpdateUnpackTests : IDisposable
         Assert.True(UpdateInstall.Commit(install, journal));
     }
 
-    private string Unpacked(string archive, UpdatePlatformKind platform, out string? error)
+    private string Staged => Path.Combine(_folder, "staged");
+
+    /// <summary>Unpacks as the launcher does, polling until it is done, and gives the error.</summary>
+    private string? Unpack(string archive, UpdatePlatformKind platform, string? into = null)
     {
-        string into = Path.Combine(_folder, "staged " + platform);
-        UpdateUnpack unpack = new(archive, into, platform);
+        UpdateUnpack unpack = new(archive, into ?? Staged, platform);
         while (!unpack.Done)
             Thread.Sleep(50);
         unpack.Stop();
-        error = unpack.Error;
-        return into;
+        return unpack.Error;
     }
 
     private string Zip(params string[] entries)
