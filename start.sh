@@ -7,9 +7,6 @@ set -e
 top=$(cd "$(dirname "$0")" && pwd)
 install=$(mkdir -p "${INSTALL:-$top/install}" && cd "${INSTALL:-$top/install}" && pwd)
 dotnet build "$top/src/Launcher.csproj" -c Release -o "$install" -v quiet -nologo -clp:ErrorsOnly
-case "$(uname -s)" in
-    Darwin) echo "The start command is for Linux." >&2; exit 1 ;;
-esac
 # On Linux the launcher and the game are both "PE Classic.x86_64", as UpdatePlatforms.Executable gives.
 cp "$install/PE Classic" "$install/PE Classic.x86_64"
 mkdir -p "$install/Game"
