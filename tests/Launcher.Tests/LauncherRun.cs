@@ -22,17 +22,18 @@ internal sealed class LauncherRun : IDisposable
     /// <summary>Held open for every run, with the window manager's names for closing a window made
     /// as a desktop makes them, since the launcher only looks those names up.</summary>
     private static readonly IntPtr Display = XOpenDisplay(IntPtr.Zero);
+    private static readonly long Protocols, DeleteWindow;
 
     static LauncherRun()
     {
         if (Display == IntPtr.Zero)
             return;
-        XInternAtom(Display, "WM_PROTOCOLS", false);
-        XInternAtom(Display, "WM_DELETE_WINDOW", false);
+        Protocols = XInternAtom(Display, "WM_PROTOCOLS", false);
+        DeleteWindow = XInternAtom(Display, "WM_DELETE_WINDOW", false);
         XFlush(Display);
     }
 
-    public LauncherRun(bool game = true, string release = "1.0.0")
+    public LauncherRun(bool game = true)
     {
         // The launcher's output is copied along with the tests'; the program itself is copied so that
         // it finds its install here, the rest is linked.
@@ -46,7 +47,7 @@ internal sealed class LauncherRun : IDisposable
         }
         if (game)
             Game(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "game.sh")));
-        File.WriteAllText(Path.Combine(Install, "PE Classic.files"), "/release " + release + " 1\n");
+        File.WriteAllText(Path.Combine(Install, "PE Classic.files"), "/release 1.0.0 1\n");
     }
 
     public string GameProgram => UpdatePlatforms.GameProgram(Install, UpdatePlatformKind.Linux);
@@ -78,8 +79,6 @@ internal sealed class LauncherRun : IDisposable
         ProcessStartInfo start = new(Path.Combine(Install, UpdatePlatforms.Executable(UpdatePlatformKind.Linux)), arguments)
         {
             UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
         };
         start.Environment["XDG_DATA_HOME"] = _data;
         _launcher = Process.Start(start)!;
@@ -145,9 +144,9 @@ internal sealed class LauncherRun : IDisposable
         long[] message = new long[24];
         message[0] = 33;                                   // ClientMessage
         message[4] = window;
-        message[5] = XInternAtom(Display, "WM_PROTOCOLS", false);
+        message[5] = Protocols;
         message[6] = 32;                                   // its data are longs
-        message[7] = XInternAtom(Display, "WM_DELETE_WINDOW", false);
+        message[7] = DeleteWindow;
         XSendEvent(Display, (IntPtr)window, false, IntPtr.Zero, message);
         XFlush(Display);
     }
