@@ -20,7 +20,7 @@ internal sealed class LauncherLog
         try
         {
             string directory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "PE Classic Launcher");
             Directory.CreateDirectory(directory);
             _path = Path.Combine(directory, "Launcher.log");

@@ -16,6 +16,8 @@ internal sealed class LauncherRun : IDisposable
 
     public readonly string Install = Directory.CreateTempSubdirectory("install ").FullName;
     private readonly string _data = Directory.CreateTempSubdirectory("data ").FullName;
+    /// <summary>The user's local application data folder, not made yet, as on a new account.</summary>
+    private string Share => Path.Combine(_data, "share");
     private readonly List<Process> _others = new();
     private Process? _launcher;
 
@@ -59,7 +61,7 @@ internal sealed class LauncherRun : IDisposable
     {
         get
         {
-            string file = Path.Combine(_data, "PE Classic Launcher", "Launcher.log");
+            string file = Path.Combine(Share, "PE Classic Launcher", "Launcher.log");
             return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
         }
     }
@@ -80,7 +82,7 @@ internal sealed class LauncherRun : IDisposable
         {
             UseShellExecute = false,
         };
-        start.Environment["XDG_DATA_HOME"] = _data;
+        start.Environment["XDG_DATA_HOME"] = Share;
         _launcher = Process.Start(start)!;
     }
 
