@@ -769,7 +769,7 @@ internal sealed class LauncherFlow
             return (found, null);
         }
         catch (Exception error) when (error is HttpRequestException or OperationCanceledException or UriFormatException
-            or InvalidOperationException or InvalidDataException or FormatException)
+            or InvalidOperationException or NotSupportedException or InvalidDataException or FormatException)
         {
             _log.Write("No update looked for at " + manifestUrl + ": " + error.Message);
             return (null, error.Message);

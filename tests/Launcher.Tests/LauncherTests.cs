@@ -98,12 +98,14 @@ public class LauncherTests
         Assert.Equal("-update on\n", run.Arguments);
     }
 
-    [Fact]
-    public void AnUnreachableSiteStillOffersPlay()
+    [Theory]
+    [InlineData("http")]
+    [InlineData("ftp")]
+    public void AnUnreachableSiteStillOffersPlay(string scheme)
     {
         using LauncherRun run = new();
-        run.Start("-updateurl", "http://127.0.0.1:" + LauncherRun.FreePort());
-        run.WaitForLog("No update looked for at http://127.0.0.1:");
+        run.Start("-updateurl", scheme + "://127.0.0.1:" + LauncherRun.FreePort());
+        run.WaitForLog("No update looked for at " + scheme + "://127.0.0.1:");
         run.Press(0);
         Assert.Equal(0, run.Exit());
         Assert.Contains("Started the game.", run.Log);
