@@ -53,7 +53,7 @@ namespace PEClassic.Update
                     started.StartOnWindows(program, arguments, workingDirectory);
                     break;
                 case UpdatePlatformKind.Linux:
-                    started.StartOnLinux(program, arguments);
+                    started.StartOnLinux(program, arguments, workingDirectory);
                     break;
                 default:
                     // Any platform other than Windows and Linux goes through Process.
@@ -93,6 +93,15 @@ namespace PEClassic.Update
         //
         [DllImport("libc.so.6", SetLastError = true)]
         private static extern int posix_spawnp(out int pid, IntPtr file, IntPtr fileActions, IntPtr attributes, IntPtr[] argv, IntPtr[] envp);
+
+        [DllImport("libc.so.6")]
+        private static extern int posix_spawn_file_actions_init(IntPtr fileActions);
+
+        [DllImport("libc.so.6")]
+        private static extern int posix_spawn_file_actions_addchdir_np(IntPtr fileActions, IntPtr path);
+
+        [DllImport("libc.so.6")]
+        private static extern int posix_spawn_file_actions_destroy(IntPtr fileActions);
 
         /// <summary>
         /// Called with WNOHANG, so it returns at once; a result equal to the pid means the child
@@ -233,13 +242,14 @@ namespace PEClassic.Update
         }
 
         //
-        //  Spawned with posix_spawnp, handing it the program, its arguments and this process's
-        //  environment.
+        //  Spawned with posix_spawnp, handing it the program, its arguments, this process's
+        //  environment and the folder to start in.
         //
-        private void StartOnLinux(string program, IList<string> arguments)
+        private void StartOnLinux(string program, IList<string> arguments, string workingDirectory)
         {
             // The program and its arguments as NUL-terminated C strings the kernel can copy.
             List<IntPtr> owned = new List<IntPtr>();
+            IntPtr actions = IntPtr.Zero;
             // Every block from Utf8 is recorded in owned and freed in finally, whether spawning
             // succeeds or throws; the strings are needed only during the call.
             try
@@ -261,9 +271,19 @@ namespace PEClassic.Update
                 }
                 variables.Add(IntPtr.Zero);
 
-                // Null file actions and attributes keep the defaults. posix_spawnp returns its
-                // error number directly, which is why result, not the last error, is reported.
-                int result = posix_spawnp(out int spawned, executable, IntPtr.Zero, IntPtr.Zero, argv, variables.ToArray());
+                // The one file action changes into the working directory, as the other platforms
+                // start there; without one, the child starts in this process's current directory.
+                if (!string.IsNullOrEmpty(workingDirectory))
+                {
+                    actions = Marshal.AllocHGlobal(80);   // sizeof(posix_spawn_file_actions_t) in glibc
+                    owned.Add(actions);
+                    posix_spawn_file_actions_init(actions);
+                    posix_spawn_file_actions_addchdir_np(actions, Utf8(workingDirectory, owned));
+                }
+
+                // Null attributes keep the defaults. posix_spawnp returns its error number
+                // directly, which is why result, not the last error, is reported.
+                int result = posix_spawnp(out int spawned, executable, actions, IntPtr.Zero, argv, variables.ToArray());
                 if (result != 0)
                 {
                     throw new InvalidOperationException(program + " could not be started: error " + result);
@@ -272,6 +292,7 @@ namespace PEClassic.Update
             }
             finally
             {
+                if (actions != IntPtr.Zero) posix_spawn_file_actions_destroy(actions);
                 foreach (IntPtr one in owned) Marshal.FreeHGlobal(one);
             }
         }

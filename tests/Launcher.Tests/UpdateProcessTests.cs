@@ -11,7 +11,8 @@ public class UpdateProcessTests
     [InlineData(UpdatePlatformKind.Mac)]
     public void AStartedProgramIsSeenToEndWithItsCode(UpdatePlatformKind platform)
     {
-        using UpdateProcess process = UpdateProcess.Start(platform, "/bin/sh", ["-c", "exit 3"], "/");
+        // It ends with 3 only when it was started in the working directory it was given.
+        using UpdateProcess process = UpdateProcess.Start(platform, "/bin/sh", ["-c", "[ \"$(pwd -P)\" = / ] && exit 3"], "/");
         Assert.Equal(3, Ended(process).ExitCode);
     }
 
