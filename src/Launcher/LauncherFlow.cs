@@ -184,9 +184,9 @@ internal sealed class LauncherFlow
             // FinishSwap gives a number when this launcher should quit with it at once, and null
             // when the flow carries on.
             int? finished = await FinishSwap(journal);
-            if (finished is int hold)
+            if (finished is int code)
             {
-                return hold;
+                return code;
             }
         }
 
@@ -258,7 +258,7 @@ internal sealed class LauncherFlow
             // ends at the up-to-date or failed-check prompt.
             if (offer != UpdateOffer.None && download != null)
             {
-                return await Install(baseUrl, manifest!, download!, version, required: offer == UpdateOffer.Required);
+                return await Install(baseUrl, manifest!, download, version, required: offer == UpdateOffer.Required);
             }
 
             if (_required)
@@ -272,10 +272,10 @@ internal sealed class LauncherFlow
             why = manifest == null ? whyNot ?? string.Empty : string.Empty;
         }
 
-        LauncherWindow windowNow = Window();
-        windowNow.Say(firstLine, why);
+        LauncherWindow window = Window();
+        window.Say(firstLine, why);
         // The first button is play. Any other answer quits with 0.
-        if (await windowNow.Ask([_text["launcher.play"]]) == 0)
+        if (await window.Ask([_text["launcher.play"]]) == 0)
         {
             return await PlayInstalled();
         }
@@ -316,7 +316,7 @@ internal sealed class LauncherFlow
                 _log.Write("Published " + manifest!.Version + ", to install.");
                 // An empty installed release makes Before and FailedStart speak of a first
                 // install, with nothing to put back.
-                code = await Install(baseUrl, manifest!, download!, installed: string.Empty, required: false);
+                code = await Install(baseUrl, manifest!, download, installed: string.Empty, required: false);
             }
             else if (manifest == null)
             {
@@ -395,10 +395,10 @@ internal sealed class LauncherFlow
                     // which commits the earlier journal again before the next download.
                     UpdateInstall.Commit(_install, journal);
                 }
-                catch (Exception old) when (old is IOException or UnauthorizedAccessException)
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                 {
                     // The journal and what it holds go with the next download, which tries again.
-                    _log.Write("The old files could not be cleared away yet: " + old.Message);
+                    _log.Write("The old files could not be cleared away yet: " + error.Message);
                 }
                 return null;
         }
@@ -513,16 +513,16 @@ internal sealed class LauncherFlow
         string detail = required ? _text["launcher.update-needed-detail"] : string.Empty;
         // The URL is the base, the manifest's folder, a slash and the file. For example, base
         // "b/", folder "f" and file "a.zip" give "b/f/a.zip".
-        string? error2 = await Download(baseUrl + manifest.Folder + "/" + download.File, archive, manifest.Version, download.Size, detail);
+        string? downloadError = await Download(baseUrl + manifest.Folder + "/" + download.File, archive, manifest.Version, download.Size, detail);
         // Download also returns null when cancelled, so the cancellation is checked before its
         // result. Otherwise a partial file would go on to be verified.
         if (_abandon.IsCancellationRequested)
         {
             return Abandoned();
         }
-        if (error2 != null)
+        if (downloadError != null)
         {
-            return await Fail(_text.Format("launcher.failed-download", [error2]), required);
+            return await Fail(_text.Format("launcher.failed-download", [downloadError]), required);
         }
 
         window.Say(_text["launcher.verifying"], string.Empty, -1);
@@ -582,16 +582,16 @@ internal sealed class LauncherFlow
                 _log.Write(busy.Path + " was open in another program, so nothing was changed.");
                 // Null from OfferRetryInUse means try again. A number is the code to quit with.
                 int? offered = await OfferRetryInUse(_text.Format("launcher.file-in-use", [manifest.Version, busy.Path]), required);
-                if (offered is int hold)
+                if (offered is int code)
                 {
-                    return hold;
+                    return code;
                 }
             }
-            catch (Exception busy) when (busy is IOException or UnauthorizedAccessException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
                 // Whatever of the swap reached the drive is taken back before this says so, so
                 // retrying downloads the update again instead of finding a set half in.
-                return await Fail(FailedInstall(manifest.Version, busy), required);
+                return await Fail(FailedInstall(manifest.Version, error), required);
             }
         }
         _log.Write("Swapped " + Before(installed) + " for " + manifest.Version + ".");
