@@ -112,7 +112,7 @@ namespace PEClassic.Update
         }
 
         /// <summary>The app folder this file is part of, if it is part of one.</summary>
-        private static String? AppHolding(string relative)
+        private static string? AppHolding(string relative)
         {
             // Each prefix that ends just before a slash is tried, shortest first, so the outermost
             // .app folder wins: "A.app/B.app/c" gives "A.app". A path whose last part ends in .app
@@ -194,17 +194,17 @@ namespace PEClassic.Update
             string? unit = null;
             try
             {
-                foreach (string done in Units(InstalledFiles(game)))
+                foreach (string installed in Units(InstalledFiles(game)))
                 {
                     // Skips three kinds of unit: those the new release replaces anyway (the second
                     // loop handles them), the player's files, and units already gone from disk, so
                     // a stale manifest entry does not fail the swap.
-                    if (installing.Contains(done) || IsPlayersOwn(done) || !Exists(Path.Combine(game, done))) continue;
-                    unit = done;
-                    SetAside(game, done);
+                    if (installing.Contains(installed) || IsPlayersOwn(installed) || !Exists(Path.Combine(game, installed))) continue;
+                    unit = installed;
+                    SetAside(game, installed);
                     // Old without New tells RollBack to move the .old copy back and do nothing
                     // else.
-                    journal.Steps.Add(new UpdateSwapStep { Path = done, Old = true });
+                    journal.Steps.Add(new UpdateSwapStep { Path = installed, Old = true });
                     Write(game, journal);
                 }
 
