@@ -5,9 +5,6 @@
  */
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Fonts.Inter;
-using Avalonia.Layout;
-using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;

@@ -8,7 +8,6 @@
  * closes it, and `_pending` holds a swapped-in set whose first start decides whether it stays.
  */
 using System.Diagnostics;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using PEClassic.Localisation;
 using PEClassic.Update;

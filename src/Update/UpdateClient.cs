@@ -1,9 +1,6 @@
 /*
  * Declares the target platform kinds and the update offer levels: none, optional or required.
  */
-using System.Net.Http;
-using System.Net.Http.Headers;
-using Newtonsoft.Json;
 
 namespace PEClassic.Update;
 
