@@ -196,7 +196,7 @@ internal sealed class LauncherFlow
             if (string.Equals(Setting("-update"), "off", StringComparison.OrdinalIgnoreCase))
             {
                 // There is nothing here to play, and nowhere the game is allowed to come from.
-                return await GiveUp(_text.Format("launcher.game-missing", [System.IO.Path.Combine(_install, "Game")]), canPlay: false);
+                return await GiveUp(_text.Format("launcher.game-missing", [Path.Combine(_install, "Game")]), canPlay: false);
             }
             return await InstallGame();
         }
@@ -508,7 +508,7 @@ internal sealed class LauncherFlow
             return await Fail(FailedInstall(manifest.Version, error), required);
         }
 
-        string archive = System.IO.Path.Combine(folder, download.File);
+        string archive = Path.Combine(folder, download.File);
         string detail = required ? _text["launcher.update-needed-detail"] : string.Empty;
         // The URL is the base, the manifest's folder, a slash and the file. For example, base
         // "b/", folder "f" and file "a.zip" give "b/f/a.zip".
@@ -602,7 +602,7 @@ internal sealed class LauncherFlow
             // The new launcher gets the same passed-on arguments and runs in the install folder,
             // where it finds the journal in FinishSwap.
             launcher = UpdateProcess.Start(_platform,
-                System.IO.Path.Combine(_install, UpdatePlatforms.Executable(_platform)), _passOn, _install);
+                Path.Combine(_install, UpdatePlatforms.Executable(_platform)), _passOn, _install);
         }
         catch (Exception error) when (IsStartFailure(error))
         {
@@ -805,7 +805,7 @@ internal sealed class LauncherFlow
 
     private UpdateProcess StartGame()
     {
-        return UpdateProcess.Start(_platform, GameProgram, _passOn, System.IO.Path.Combine(_install, "Game"));
+        return UpdateProcess.Start(_platform, GameProgram, _passOn, Path.Combine(_install, "Game"));
     }
 
     /// <summary>Shows a reason with its buttons; the download page button opens the site and asks again.</summary>
@@ -901,7 +901,7 @@ internal sealed class LauncherFlow
         {
             string folder = UpdateInstall.UpdateFolder(_install);
             Directory.CreateDirectory(folder);
-            string probe = System.IO.Path.Combine(folder, "write-test");
+            string probe = Path.Combine(folder, "write-test");
             // An empty file is written and deleted to prove the folder can take new files.
             // Creating the folder alone would not show that.
             File.WriteAllText(probe, string.Empty);
@@ -920,14 +920,14 @@ internal sealed class LauncherFlow
     {
         // The launcher is checked first, so when both are missing only its name is reported.
         string launcher = UpdatePlatforms.Executable(_platform);
-        if (!File.Exists(System.IO.Path.Combine(staged, launcher)))
+        if (!File.Exists(Path.Combine(staged, launcher)))
         {
             return launcher;
         }
         // The game is checked under Game using the same executable name as the launcher, written
         // with a forward slash.
         string game = "Game/" + UpdatePlatforms.Executable(_platform);
-        return File.Exists(System.IO.Path.Combine(staged, game)) ? null : game;
+        return File.Exists(Path.Combine(staged, game)) ? null : game;
     }
 
     /// <summary>Waits for a started process to report itself started in the journal, to quit, or to run out of time.</summary>
@@ -999,7 +999,7 @@ internal sealed class LauncherFlow
         }
         try
         {
-            using System.Diagnostics.Process other = System.Diagnostics.Process.GetProcessById(id);
+            using Process other = Process.GetProcessById(id);
             other.Kill();
             _log.Write("The launcher that swapped did not quit, so it was stopped.");
         }
@@ -1021,7 +1021,7 @@ internal sealed class LauncherFlow
         }
         try
         {
-            using System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(id);
+            using Process process = Process.GetProcessById(id);
             // The number may already belong to another program once the game has quit.
             return !process.HasExited && process.ProcessName.StartsWith("PE Classic", StringComparison.Ordinal);
         }
@@ -1107,9 +1107,9 @@ internal sealed class LauncherFlow
     private string[] ReadSettings()
     {
         // The process path comes first, in the place a program's own name takes in its arguments.
-        List<string> given = [System.Environment.ProcessPath ?? string.Empty];
+        List<string> given = [Environment.ProcessPath ?? string.Empty];
         given.AddRange(_passOn);
-        string file = System.IO.Path.Combine(_install, "PE Classic.ini");
+        string file = Path.Combine(_install, "PE Classic.ini");
         try
         {
             // Without the settings file, the arguments alone are used. A read error also falls

@@ -28,7 +28,7 @@ namespace PEClassic.Update
         /// </summary>
         private IntPtr _handle;
         private int _pid;
-        private System.Diagnostics.Process _process;
+        private Process _process;
         /// <summary>
         /// Once Ended sets this, HasExited stops polling; on Linux that matters because a pid
         /// already reaped by waitpid cannot be waited on again.
@@ -299,7 +299,7 @@ namespace PEClassic.Update
 
         private static IntPtr Utf8(string text, List<IntPtr> owned)
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
             // One extra byte for the terminating NUL written just below.
             IntPtr memory = Marshal.AllocHGlobal(bytes.Length + 1);
             Marshal.Copy(bytes, 0, memory, bytes.Length);
