@@ -479,10 +479,10 @@ internal sealed class LauncherFlow
 
         // The probe runs before anything else, so an install that cannot be written fails before
         // any download.
-        string? here = CannotUpdateHere();
-        if (here != null)
+        string? cannotUpdate = CannotUpdateHere();
+        if (cannotUpdate != null)
         {
-            return await Fail(here, required);
+            return await Fail(cannotUpdate, required);
         }
 
         // What an earlier swap left behind is settled and cleared away before anything of this try
