@@ -42,7 +42,7 @@ namespace PEClassic
 
                 string argument = "-" + key;
                 if (Contains(commandLine, argument)) continue;                       // stated already
-                if (startModeChosen && System.Array.IndexOf(StartMode, argument) >= 0) continue;
+                if (startModeChosen && Array.IndexOf(StartMode, argument) >= 0) continue;
                 // The first line for a key wins: a later line with the same key, such as a second
                 // `port=`, finds `-port` already in the result and is skipped.
                 if (Contains(result, argument)) continue;                            // given twice here
@@ -100,7 +100,7 @@ namespace PEClassic
             if (value.Length >= 2 && value[0] == '"' && value[value.Length - 1] == '"')
                 value = value.Substring(1, value.Length - 2).Trim();
             return value.Length > 0
-                && System.Array.IndexOf(Keys, key) >= 0;
+                && Array.IndexOf(Keys, key) >= 0;
         }
 
         public static string ValueOf(IList<string> arguments, string argument)
@@ -109,8 +109,8 @@ namespace PEClassic
             // start with `-`; otherwise the search goes on to any later occurrence. A switch in
             // last place, or one that is absent, gives null.
             for (int i = 0; i + 1 < arguments.Count; i++)
-                if (string.Equals(arguments[i], argument, System.StringComparison.OrdinalIgnoreCase)
-                    && !arguments[i + 1].StartsWith("-", System.StringComparison.Ordinal))
+                if (string.Equals(arguments[i], argument, StringComparison.OrdinalIgnoreCase)
+                    && !arguments[i + 1].StartsWith("-", StringComparison.Ordinal))
                     return arguments[i + 1];
             return null;
         }
@@ -118,7 +118,7 @@ namespace PEClassic
         static bool Contains(IList<string> arguments, string argument)
         {
             for (int i = 0; i < arguments.Count; i++)
-                if (string.Equals(arguments[i], argument, System.StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(arguments[i], argument, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
     }

@@ -17,7 +17,7 @@ namespace PEClassic.Update
     /// <summary>A running process the updater can start, wait for and kill.</summary>
     /// <remarks>
     /// On windows it is started with CreateProcess, on linux with posix_spawnp, and anywhere else
-    /// through <see cref="System.Diagnostics.Process"/>.
+    /// through <see cref="Process"/>.
     /// </remarks>
     public sealed class UpdateProcess : IDisposable
     {
