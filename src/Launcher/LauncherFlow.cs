@@ -7,7 +7,10 @@
  * window is created lazily and shared by every step. `_abandon` is cancelled when the player
  * closes it, and `_pending` holds a swapped-in set whose first start decides whether it stays.
  */
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
+using System.Text;
 using Avalonia.Controls.ApplicationLifetimes;
 using PEClassic.Localisation;
 using PEClassic.Update;
@@ -109,7 +112,7 @@ internal sealed class LauncherFlow
             else if (string.Equals(arguments[i], "-waitfor", StringComparison.OrdinalIgnoreCase) && i + 1 < arguments.Length)
             {
                 i++;
-                int.TryParse(arguments[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _waitFor);
+                int.TryParse(arguments[i], NumberStyles.None, CultureInfo.InvariantCulture, out _waitFor);
             }
             else
             {
@@ -147,7 +150,7 @@ internal sealed class LauncherFlow
                 _log.Write("The error could not be shown: " + show.Message);
             }
         }
-        _log.Write("Quits with " + code.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
+        _log.Write("Quits with " + code.ToString(CultureInfo.InvariantCulture) + ".");
         // The window is allowed to close before Shutdown, since steps such as StartSwapped set
         // MayClose to false while they wait.
         if (_window != null)
@@ -237,7 +240,7 @@ internal sealed class LauncherFlow
             bool needsNewerLauncher = manifest != null && manifest.NeedsNewerLauncher;
 
             // One line in the logger for what the comparison came out as, since nobody tests it in the field.
-            _log.Write("Installed " + version + " (protocol " + protocol.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            _log.Write("Installed " + version + " (protocol " + protocol.ToString(CultureInfo.InvariantCulture)
                 + "), published " + (manifest == null ? "nothing" : manifest.Version.Length == 0 ? "a release it cannot read" : manifest.Version)
                 + ": " + offer
                 + (needsNewerLauncher ? ", needing a newer launcher" : download == null ? ", no download for this platform" : string.Empty) + ".");
@@ -349,7 +352,7 @@ internal sealed class LauncherFlow
         // The journal's State says how far the swap got. Each case either returns a code to quit
         // with or returns null to carry on into Run.
         _log.Write("Found the swap from " + Before(journal.From) + " to " + journal.To + ", " + journal.State
-            + ", by process " + journal.Process.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
+            + ", by process " + journal.Process.ToString(CultureInfo.InvariantCulture) + ".");
         switch (journal.State)
         {
             // The process in the journal is the one that swapped. While it still runs, this
@@ -558,7 +561,7 @@ internal sealed class LauncherFlow
 
         // The launcher's own assemblies are loaded while its files are still in place.
         int carried = await Task.Run(LauncherAssemblies.LoadAll);
-        _log.Write("Loaded the launcher's " + carried.ToString(System.Globalization.CultureInfo.InvariantCulture) + " assemblies before the swap.");
+        _log.Write("Loaded the launcher's " + carried.ToString(CultureInfo.InvariantCulture) + " assemblies before the swap.");
 
         UpdateJournal? journal = null;
         // Each pass waits for the game to quit and then tries the swap. The loop repeats only when
@@ -633,7 +636,7 @@ internal sealed class LauncherFlow
     {
         // The exception type and its HResult in hex are logged only. The player sees one of the
         // messages below.
-        _log.Write("The install failed: " + error.GetType().Name + " 0x" + error.HResult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + " " + error.Message);
+        _log.Write("The install failed: " + error.GetType().Name + " 0x" + error.HResult.ToString("X8", CultureInfo.InvariantCulture) + " " + error.Message);
         if (error is UpdateFileException locked)
         {
             // An UpdateFileException names the file that failed, and the message shows that path.
@@ -699,7 +702,7 @@ internal sealed class LauncherFlow
                         size > 0 ? Math.Min(1, (double)done / size) : -1);
                 }
             }
-            _log.Write("Downloaded " + url + ", " + done.ToString(System.Globalization.CultureInfo.InvariantCulture) + " bytes.");
+            _log.Write("Downloaded " + url + ", " + done.ToString(CultureInfo.InvariantCulture) + " bytes.");
             return null;
         }
         catch (OperationCanceledException) when (_abandon.IsCancellationRequested)
@@ -760,7 +763,7 @@ internal sealed class LauncherFlow
             }
             // A reason from parsing is only logged. The result is returned with no reason, so the
             // caller treats it as a manifest it could reach.
-            UpdateManifest? found = UpdateManifest.ParseSigned(System.Text.Encoding.UTF8.GetString(manifest.Result), out string? whyNot);
+            UpdateManifest? found = UpdateManifest.ParseSigned(Encoding.UTF8.GetString(manifest.Result), out string? whyNot);
             if (whyNot != null)
             {
                 _log.Write("The manifest at " + manifestUrl + " is signed but this launcher cannot read it: " + whyNot);
@@ -844,7 +847,7 @@ internal sealed class LauncherFlow
             bool opened = await Window().Launcher.LaunchUriAsync(new Uri("https://launcher-site.example/"));
             _log.Write(opened ? "Opened https://launcher-site.example/." : "https://launcher-site.example/ could not be opened.");
         }
-        catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception or IOException)
+        catch (Exception error) when (error is InvalidOperationException or Win32Exception or IOException)
         {
             _log.Write("https://launcher-site.example/ could not be opened: " + error.Message);
         }
@@ -1004,7 +1007,7 @@ internal sealed class LauncherFlow
             _log.Write("The launcher that swapped did not quit, so it was stopped.");
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException or
-            System.ComponentModel.Win32Exception or NotSupportedException)
+            Win32Exception or NotSupportedException)
         {
             _log.Write("The launcher that swapped could not be stopped: " + error.Message);
         }
@@ -1026,7 +1029,7 @@ internal sealed class LauncherFlow
             return !process.HasExited && process.ProcessName.StartsWith("PE Classic", StringComparison.Ordinal);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
-            or System.ComponentModel.Win32Exception or NotSupportedException)
+            or Win32Exception or NotSupportedException)
         {
             return false;
         }
@@ -1037,7 +1040,7 @@ internal sealed class LauncherFlow
     {
         // These are the failures treated as a program that could not be started. Any other
         // exception reaches Begin's catch.
-        return error is InvalidOperationException or System.ComponentModel.Win32Exception
+        return error is InvalidOperationException or Win32Exception
             or DllNotFoundException or EntryPointNotFoundException;
     }
 
@@ -1066,7 +1069,7 @@ internal sealed class LauncherFlow
     private static string Megabytes(long bytes)
     {
         // Divides by 1024 × 1024 and keeps one decimal. For example, 1572864 bytes gives "1.5".
-        return (bytes / 1048576.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+        return (bytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture);
     }
 
     private string? Setting(string argument)
@@ -1133,7 +1136,7 @@ internal sealed class LauncherFlow
             using Stream? stream = typeof(LauncherFlow).Assembly.GetManifestResourceStream("en.json");
             if (stream != null)
             {
-                using StreamReader reader = new(stream, System.Text.Encoding.UTF8);
+                using StreamReader reader = new(stream, Encoding.UTF8);
                 return TextTable.Parse(reader.ReadToEnd(), "en", "en.json");
             }
             _log.Write("The launcher carries no text.");
