@@ -62,10 +62,9 @@ namespace PEClassic.Update
             // thinks: refuse to reason about the release at all.
             if ((int?)root["format"] > 1) { m.NeedsNewerLauncher = true; return m; }
 
-            UpdateVersion v;
             // The folder must be one plain name. An empty folder, any slash or backslash, or `..`
             // anywhere in it (even inside `a..b`) is refused, as is a version that does not parse.
-            if (!UpdateVersion.TryParse(m.Version, out v) || m.Folder.Length == 0
+            if (!UpdateVersion.TryParse(m.Version, out _) || m.Folder.Length == 0
                 || m.Folder.Contains("/") || m.Folder.Contains("\\") || m.Folder.Contains(".."))
                 throw new InvalidDataException("the manifest names no version or no folder of its own");
 
