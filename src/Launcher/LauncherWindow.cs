@@ -11,6 +11,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -177,12 +178,12 @@ internal sealed class LauncherWindow : Window
         _buttons.IsVisible = labels.Length > 0;
     }
 
-    private void OnWebsiteClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnWebsiteClick(object? sender, RoutedEventArgs e)
     {
         _openWebsite();
     }
 
-    private void OnButtonClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnButtonClick(object? sender, RoutedEventArgs e)
     {
         // TrySetResult ignores clicks once the choice is settled, so only the first click counts.
         if (sender is Button { Tag: int index })
